@@ -201,8 +201,8 @@ namespace RenroFen {
 			if (deviceType == BLEDeviceType.RalvonexPen) {
 				return dataType == DeviceDataType.RalvonexPen || dataType == DeviceDataType.PenCoordinates;
 			}
-			if (deviceType == BLEDeviceType.TorlaTecPen) {
-				return dataType == DeviceDataType.TorlaTec;
+			if (deviceType == BLEDeviceType.GolemArcanaPen) {
+				return dataType == DeviceDataType.GolemArcana;
 			}
 			return false;
 		}

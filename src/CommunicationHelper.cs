@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using CalmCentral;
+using GaldeVio;
 using RenroFen.NFC;
 
 namespace RenroFen
@@ -71,7 +72,7 @@ namespace RenroFen
 						nfcChannel.Broadcast (user, NFC_SCAN_V2_V3_MSG_ID, info.ToyType, info.ToyCode);
 					}
 				}
-				else if (dataType == DeviceDataType.BadanamuPen)
+				else if (dataType == DeviceDataType.RalvonexPen)
 				{
 					if (bleChannel != null)
 					{

@@ -96,7 +96,7 @@ namespace RenroFen.Helpers
         private void UpdateAutoConnect()
         {
             // loop over all discovered devices
-            List<BLEDevice> deviceList = BLE.GetDeviceList();
+            BLEDevice[] deviceList = BLE.GetDeviceList();
             foreach (BLEDevice device in deviceList)
             {
                 // if this device is not connected and we have seen it on our auto connect list, connected to it!

@@ -173,7 +173,7 @@ namespace RenroFen.Helpers
                 // if we're scanning and the scan interval has expired, poll for new known devices
                 if (scanIntervalTimer <= 0.0f)
                 {
-                    List<BLEDevice> deviceList = BLE.GetDeviceList();
+                    BLEDevice[] deviceList = BLE.GetDeviceList();
 
                     foreach (BLEDevice device in deviceList)
                     {

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using CalmCentral;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RenroFen.Tests
+{
+	/// <summary>
+	/// What tests share: a CalmCentral listener, frames and inspector values.
+	/// </summary>
+	static class Support
+	{
+		/// <summary>
+		/// Everything broadcast on the channel from now on, as (message id, values).
+		/// </summary>
+		public static List<(int id, object[] values)> Listen(string channel)
+		{
+			var heard = new List<(int, object[])>();
+			Communicator.FindOrCreateChannel(channel).MessageReceived += (user, id, values) => heard.Add((id, values));
+			return heard;
+		}
+
+		public static void Frames(int count, float deltaTime = 0.25f)
+		{
+			for (int i = 0; i < count; i++) Engine.RunFrame(deltaTime);
+		}
+
+		/// <summary>
+		/// Adds a component as a scene load does: its fields are set before Awake and OnEnable.
+		/// </summary>
+		public static T Place<T>(params (string field, object value)[] fields) where T : Component
+		{
+			var go = new GameObject(typeof(T).Name);
+			go.SetActive(false);
+			T component = go.AddComponent<T>();
+			foreach (var (field, value) in fields) Engine.SetField(component, field, value);
+			go.SetActive(true);
+			return component;
+		}
+	}
+}
