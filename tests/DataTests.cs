@@ -67,5 +67,21 @@ namespace RenroFen.Tests
 				(1000, new object[] { 0x030201u }),
 			}, ble);
 		}
+
+		[Fact]
+		public void V2ToyCodeKeepsEveryByteInItsPlace()
+		{
+			byte[] a = { 1, 0, 0x34, 0x12, 0, 0, 0, 0x80, 0x01, 0, 0xDE, 0 };
+			byte[] b = (byte[])a.Clone();
+			b[8] = 0x02;
+			ulong codeA = NfcRecordDecoder.DecodeV2(a).ToyCode;
+			Assert.NotEqual(codeA, NfcRecordDecoder.DecodeV2(b).ToyCode);
+			Assert.Equal(0xDE0001_80000000ul, codeA);
+
+			byte[] record = { 0x01, 0x00, 0x34, 0x12, 0x78, 0x56, 0x34, 0x12, 0x9A, 0xBC, 0xDE, 0xB6 };
+			NfcRecordDecoder.DecodedV2 v2 = NfcRecordDecoder.DecodeV2(record);
+			Assert.True(v2.Valid);
+			Assert.Equal(0xDEBC9A12345678ul, v2.ToyCode);
+		}
 	}
 }

@@ -59,8 +59,8 @@ namespace RenroFen.NFC
 				ushort encoding = (ushort)((data[1] << 8) | data[0]);
 				ushort toyType = (ushort)((data[3] << 8) | data[2]);
 				// The toy code is built from bytes 4 to 10.
-				ulong toyCode = (ulong)(((data[10] << 16) | (data[9] << 8) | data[8]) |
-					((data[7] << 24) | (data[6] << 16) | (data[5] << 8) | data[4]));
+				ulong toyCode = ((ulong)data[10] << 48) | ((ulong)data[9] << 40) | ((ulong)data[8] << 32) |
+					((ulong)data[7] << 24) | ((ulong)data[6] << 16) | ((ulong)data[5] << 8) | data[4];
 
 				// since we're using version V1 encoding for now, we can compute the checksum either way
 				bool valid2 = false;
