@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using BleRadio;
 using CalmCentral;
 using UnityEngine;
 
@@ -37,6 +39,43 @@ namespace RenroFen.Tests
 			foreach (var (field, value) in fields) Engine.SetField(component, field, value);
 			go.SetActive(true);
 			return component;
+		}
+	}
+
+	/// <summary>
+	/// A test that puts peripherals in range and places components; all are taken away after it.
+	/// </summary>
+	public abstract class RadioTest : IDisposable
+	{
+		readonly List<Peripheral> peripherals = new List<Peripheral>();
+		readonly List<Component> placed = new List<Component>();
+
+		protected Peripheral Put(string address, BLEDeviceType type, int battery = 80, float distance = 1f)
+		{
+			Peripheral p = Radio.PutInRange(address, (int)type, battery, distance);
+			peripherals.Add(p);
+			return p;
+		}
+
+		protected BLEDevice Device(string address)
+		{
+			return Array.Find(BLE.GetDeviceList(), d => d.Address == address);
+		}
+
+		protected T Place<T>(params (string field, object value)[] fields) where T : Component
+		{
+			T component = Support.Place<T>(fields);
+			placed.Add(component);
+			return component;
+		}
+
+		public virtual void Dispose()
+		{
+			foreach (Component c in placed) UnityEngine.Object.Destroy(c.gameObject);
+			Radio.Enabled = Radio.Supported = true;
+			BLE.MultiMode = false;
+			foreach (Peripheral p in peripherals) p.LeaveRange();
+			Engine.RunFrame();
 		}
 	}
 }
