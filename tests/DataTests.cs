@@ -20,7 +20,7 @@ namespace RenroFen.Tests
 		[Fact]
 		public void HidReaderLinesReachTheNfcChannel()
 		{
-			BLE.HIDInput = true;
+			// Listening starts the communication system, and BLE with it.
 			var nfc = Support.Listen("NFC");
 
 			Type("00 08 FF 01", " 04-A1:B2 c3", "D4 07\n");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using BleRadio;
 using CalmCentral;
 using UnityEngine;
@@ -21,6 +22,25 @@ namespace RenroFen.Tests
 			var heard = new List<(int, object[])>();
 			Communicator.FindOrCreateChannel(channel).MessageReceived += (user, id, values) => heard.Add((id, values));
 			return heard;
+		}
+
+		/// <summary>
+		/// What the action logged through Debug.
+		/// </summary>
+		public static string Log(Action action)
+		{
+			TextWriter console = Console.Error;
+			var log = new StringWriter();
+			Console.SetError(log);
+			try
+			{
+				action();
+			}
+			finally
+			{
+				Console.SetError(console);
+			}
+			return log.ToString();
 		}
 
 		public static void Frames(int count, float deltaTime = 0.25f)
@@ -48,7 +68,16 @@ namespace RenroFen.Tests
 	public abstract class RadioTest : IDisposable
 	{
 		readonly List<Peripheral> peripherals = new List<Peripheral>();
-		readonly List<Component> placed = new List<Component>();
+		readonly List<GameObject> objects = new List<GameObject>();
+
+		/// <summary>
+		/// BLE starts as in a game: with the communication system.
+		/// </summary>
+		protected RadioTest()
+		{
+			GC.KeepAlive(typeof(BLE));
+			Communicator.FindOrCreateChannel("BLE");
+		}
 
 		protected Peripheral Put(string address, BLEDeviceType type, int battery = 80, float distance = 1f)
 		{
@@ -62,16 +91,36 @@ namespace RenroFen.Tests
 			return Array.Find(BLE.GetDeviceList(), d => d.Address == address);
 		}
 
+		/// <summary>
+		/// The addresses of this test's peripherals whose devices are connected.
+		/// </summary>
+		protected string[] Connected()
+		{
+			return peripherals.FindAll(p => Device(p.Address)?.IsConnected == true).ConvertAll(p => p.Address).ToArray();
+		}
+
+		protected GameObject Obj(string name)
+		{
+			var go = new GameObject(name);
+			objects.Add(go);
+			return go;
+		}
+
+		protected T Add<T>(string name) where T : Component
+		{
+			return Obj(name).AddComponent<T>();
+		}
+
 		protected T Place<T>(params (string field, object value)[] fields) where T : Component
 		{
 			T component = Support.Place<T>(fields);
-			placed.Add(component);
+			objects.Add(component.gameObject);
 			return component;
 		}
 
 		public virtual void Dispose()
 		{
-			foreach (Component c in placed) UnityEngine.Object.Destroy(c.gameObject);
+			foreach (GameObject go in objects) UnityEngine.Object.Destroy(go);
 			Radio.Enabled = Radio.Supported = true;
 			BLE.MultiMode = false;
 			foreach (Peripheral p in peripherals) p.LeaveRange();

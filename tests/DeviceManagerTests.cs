@@ -1,0 +1,167 @@
+using System.Collections.Generic;
+using RenroFen.Components;
+using RenroFen.Helpers;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace RenroFen.Tests
+{
+	public class DeviceManagerTests : RadioTest
+	{
+		GameObject root, notes, spinner, scanButton, list;
+		Text typeText;
+		Image connectedIcon, disconnectedIcon;
+		Toggle automatic;
+
+		/// <summary>
+		/// The device manager's objects, as its scene builds them.
+		/// </summary>
+		BLEDeviceUI PlaceUi()
+		{
+			var entry = Place<BLEDeviceEntry>(("deviceIcon", Add<Image>("icon")), ("deviceTypeText", typeText = Add<Text>("type")),
+				("deviceAddressText", Add<Text>("address")), ("deviceConnectedStatusIcon", connectedIcon = Add<Image>("connected")),
+				("deviceDisconnectedStatusIcon", disconnectedIcon = Add<Image>("disconnected")), ("lowBatteryWarning", Obj("low")),
+				("pendingConnectSpinner", Obj("pending")), ("deviceEnabledToggle", Add<Toggle>("enabled")));
+			return Place<BLEDeviceUI>(("deviceEntryPrefab", entry.gameObject), ("lowBatteryNotification", Obj("notification")),
+				("deviceManagerRoot", root = Obj("root")), ("notificationRoot", notes = Obj("notes")), ("deviceListObject", (list = Obj("list")).transform),
+				("scanningSpinner", spinner = Obj("spinner")), ("scanButton", scanButton = Obj("scan")), ("automaticToggle", automatic = Add<Toggle>("automatic")));
+		}
+
+		[Fact]
+		public void DeviceUiListsConnectedDevicesWithTheirToggles()
+		{
+			var connector = Place<BLEAutoConnector>(("deviceTypes", new BLEDeviceType[0]));
+			var ui = PlaceUi();
+			Assert.True(automatic.isOn);
+			var reader = Put("40:00:00:01", BLEDeviceType.RalvonexReader);
+			Engine.RunFrame();
+			Assert.Equal(0, list.transform.childCount);
+
+			BLEDevice device = Device("40:00:00:01");
+			device.Connect();
+			Support.Frames(2);
+			var entry = list.transform.GetChild(0).gameObject.GetComponent<BLEDeviceEntry>();
+			Assert.Equal("40:00:00:01", entry.DeviceAddressText);
+			Assert.Equal("Ralvonex Magic Reader", typeText.text);
+			Assert.True(connectedIcon.gameObject.activeSelf);
+
+			reader.Battery = 20;
+			Support.Frames(2);
+			Assert.Equal(1, notes.transform.childCount);
+
+			entry.EnableDeviceToggle(false);
+			Support.Frames(2);
+			Assert.False(device.IsConnected);
+			Assert.False(new AutoConnectList().HasDevice("40:00:00:01"));
+			Assert.True(disconnectedIcon.gameObject.activeSelf);
+			Assert.Equal(0, notes.transform.childCount);
+
+			entry.EnableDeviceToggle(true);
+			Support.Frames(2);
+			Assert.True(device.IsConnected);
+			Assert.True(new AutoConnectList().HasDevice("40:00:00:01"));
+			new AutoConnectList().RemoveDevice("40:00:00:01");
+
+			ui.StartScan();
+			Engine.RunFrame();
+			Assert.True(spinner.activeSelf && !scanButton.activeSelf);
+			Support.Frames(40);
+			Assert.True(!spinner.activeSelf && scanButton.activeSelf);
+
+			ui.SetAutomaticManagement(false);
+			Assert.False(connector.enabled);
+			Assert.Equal("False", PersistentStorage.GetStoredValue("autoManage"));
+			ui.SetAutomaticManagement(true);
+			Assert.True(connector.enabled);
+		}
+
+		[Fact]
+		public void LoaderShowsAndHidesThePresentUiElseOnlyWarns()
+		{
+			string log = Support.Log(DeviceManagerLoader.OpenDeviceManager);
+			Assert.Contains("No device manager scene", log);
+
+			PlaceUi();
+			DeviceManagerLoader.OpenDeviceManager();
+			Assert.True(root.activeSelf);
+			DeviceManagerLoader.CloseDeviceManager();
+			Assert.False(root.activeSelf);
+		}
+
+		[Fact]
+		public void ManagerTracksConnectedDevicesDetectedOnesWhenAskedAndScans()
+		{
+			var manager = new DeviceManager { ScanLength = 1f };
+			var auto = new DeviceManager { AutoAddDevices = true };
+			var added = new List<string>();
+			var autoAdded = new List<string>();
+			manager.onAddDevice += d => added.Add(d.Address);
+			auto.onAddDevice += d => autoAdded.Add(d.Address);
+			manager.onScanStart += () => added.Add("start");
+			manager.onScanStop += () => added.Add("stop");
+
+			Put("40:00:00:02", BLEDeviceType.RalvonexReader);
+			Put("40:00:00:03", BLEDeviceType.RalvonexPen);
+			Engine.RunFrame();
+			Device("40:00:00:02").Connect();
+			Engine.RunFrame();
+			manager.StartScanning();
+			manager.Update(0.5f);
+			manager.Update(0.5f);
+			manager.Update(0.5f);
+
+			Assert.Equal(new[] { "40:00:00:02", "start", "40:00:00:03", "stop" }, added);
+			Assert.Equal(new[] { "40:00:00:02", "40:00:00:03" }, autoAdded);
+		}
+
+		[Fact]
+		public void LowBatteryWarningShowsOnceUnder25AndHidesAbove35OrOnDisconnect()
+		{
+			var manager = new DeviceManager();
+			var warnings = new List<string>();
+			manager.notifications.onDisplayLowBattery += d => warnings.Add("show");
+			manager.notifications.onRemoveLowBattery += d => warnings.Add("hide");
+			var pen = Put("40:00:00:04", BLEDeviceType.RalvonexPen, battery: 24);
+			Engine.RunFrame();
+			Device("40:00:00:04").Connect();
+
+			foreach (int battery in new[] { 24, 30, 36, 30, 20 })
+			{
+				pen.Battery = battery;
+				Engine.RunFrame();
+				manager.Update(0.25f);
+				manager.Update(0.25f);
+			}
+			Device("40:00:00:04").Disconnect();
+			Engine.RunFrame();
+			manager.Update(0.25f);
+
+			Assert.Equal(new[] { "show", "hide", "show", "hide" }, warnings);
+		}
+
+		[Fact]
+		public void AutoConnectListIsStoredAndConnectsListedDevicesOnItsTimer()
+		{
+			new AutoConnectList().AddDevice("40:00:00:05");
+			var autoConnect = new AutoConnectList();
+			var attempts = new List<string>();
+			autoConnect.onConnectAttempt += d => attempts.Add(d.Address);
+			Put("40:00:00:05", BLEDeviceType.RalvonexReader);
+			Put("40:00:00:06", BLEDeviceType.RalvonexReader);
+			Engine.RunFrame();
+
+			autoConnect.Update(0.25f);
+			Engine.RunFrame();
+			Device("40:00:00:05").Disconnect();
+			Engine.RunFrame();
+			autoConnect.Update(14f);
+			Assert.Equal(new[] { "40:00:00:05" }, attempts);
+			autoConnect.Update(1f);
+			Assert.Equal(new[] { "40:00:00:05", "40:00:00:05" }, attempts);
+
+			autoConnect.RemoveDevice("40:00:00:05");
+			Assert.False(new AutoConnectList().HasDevice("40:00:00:05"));
+		}
+	}
+}
