@@ -10,7 +10,7 @@ using UnityEngine;
 namespace RenroFen.Tests
 {
 	/// <summary>
-	/// What tests share: a CalmCentral listener, frames and inspector values.
+	/// What tests share: a CalmCentral listener, the log and frames.
 	/// </summary>
 	static class Support
 	{
@@ -46,19 +46,6 @@ namespace RenroFen.Tests
 		public static void Frames(int count, float deltaTime = 0.25f)
 		{
 			for (int i = 0; i < count; i++) Engine.RunFrame(deltaTime);
-		}
-
-		/// <summary>
-		/// Adds a component as a scene load does: its fields are set before Awake and OnEnable.
-		/// </summary>
-		public static T Place<T>(params (string field, object value)[] fields) where T : Component
-		{
-			var go = new GameObject(typeof(T).Name);
-			go.SetActive(false);
-			T component = go.AddComponent<T>();
-			foreach (var (field, value) in fields) Engine.SetField(component, field, value);
-			go.SetActive(true);
-			return component;
 		}
 	}
 
@@ -111,10 +98,16 @@ namespace RenroFen.Tests
 			return Obj(name).AddComponent<T>();
 		}
 
+		/// <summary>
+		/// Adds a component as a scene load does: its fields are set before Awake and OnEnable.
+		/// </summary>
 		protected T Place<T>(params (string field, object value)[] fields) where T : Component
 		{
-			T component = Support.Place<T>(fields);
-			objects.Add(component.gameObject);
+			GameObject go = Obj(typeof(T).Name);
+			go.SetActive(false);
+			T component = go.AddComponent<T>();
+			foreach (var (field, value) in fields) Engine.SetField(component, field, value);
+			go.SetActive(true);
 			return component;
 		}
 
