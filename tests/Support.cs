@@ -43,9 +43,9 @@ namespace RenroFen.Tests
 			return log.ToString();
 		}
 
-		public static void Frames(int count, float deltaTime = 0.25f)
+		public static void Frames(int count)
 		{
-			for (int i = 0; i < count; i++) Engine.RunFrame(deltaTime);
+			for (int i = 0; i < count; i++) Engine.RunFrame();
 		}
 	}
 
