@@ -59,6 +59,20 @@ namespace RenroFen.Tests
 		}
 
 		[Fact]
+		public void StartsNoConnectionWithoutFocusAndConnectsOnceItReturns()
+		{
+			Put("20:00:00:10", BLEDeviceType.RalvonexReader);
+			Place<BLEAutoConnector>(("deviceTypes", Readers));
+			Engine.SetFocus(false);
+			Assert.NotNull(Device("20:00:00:10"));
+			Support.Frames(8);
+			Assert.Empty(Connected());
+			Engine.SetFocus(true);
+			Support.Frames(8);
+			Assert.Equal(new[] { "20:00:00:10" }, Connected());
+		}
+
+		[Fact]
 		public void WithBluetoothOffItAsksAndSetsNoMultiModeWhenDenied()
 		{
 			BleRadio.Radio.Enabled = false;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using RenroFen.Components;
 using RenroFen.Helpers;
 using UnityEngine;
@@ -10,58 +11,75 @@ namespace RenroFen.Tests
 	public class DeviceManagerTests : RadioTest
 	{
 		GameObject root, notes, spinner, scanButton, list;
-		Text typeText;
-		Image connectedIcon, disconnectedIcon;
 		Toggle automatic;
 
 		/// <summary>
-		/// The device manager's objects, as its scene builds them.
+		/// The device manager's objects, as its scene builds them: the entry prefab's parts are its
+		/// children.
 		/// </summary>
 		BLEDeviceUI PlaceUi()
 		{
-			var entry = Place<BLEDeviceEntry>(("deviceIcon", Add<Image>("icon")), ("deviceTypeText", typeText = Add<Text>("type")),
-				("deviceAddressText", Add<Text>("address")), ("deviceConnectedStatusIcon", connectedIcon = Add<Image>("connected")),
-				("deviceDisconnectedStatusIcon", disconnectedIcon = Add<Image>("disconnected")), ("lowBatteryWarning", Obj("low")),
-				("pendingConnectSpinner", Obj("pending")), ("deviceEnabledToggle", Add<Toggle>("enabled")));
+			var parts = new (string field, object value)[] { ("deviceIcon", Add<Image>("icon")), ("deviceTypeText", Add<Text>("type")),
+				("deviceAddressText", Add<Text>("address")), ("deviceConnectedStatusIcon", Add<Image>("connected")),
+				("deviceDisconnectedStatusIcon", Add<Image>("disconnected")), ("lowBatteryWarning", Obj("low")),
+				("pendingConnectSpinner", Obj("pending")), ("deviceEnabledToggle", Add<Toggle>("enabled")) };
+			var entry = Place<BLEDeviceEntry>(parts);
+			foreach (var (_, part) in parts) (part is GameObject go ? go.transform : ((Component)part).transform).SetParent(entry.transform);
 			return Place<BLEDeviceUI>(("deviceEntryPrefab", entry.gameObject), ("lowBatteryNotification", Obj("notification")),
 				("deviceManagerRoot", root = Obj("root")), ("notificationRoot", notes = Obj("notes")), ("deviceListObject", (list = Obj("list")).transform),
 				("scanningSpinner", spinner = Obj("spinner")), ("scanButton", scanButton = Obj("scan")), ("automaticToggle", automatic = Add<Toggle>("automatic")));
 		}
 
+		/// <summary>
+		/// The part of the entry at the list's index that has the name.
+		/// </summary>
+		GameObject Part(int index, string name)
+		{
+			Transform entry = list.transform.GetChild(index);
+			return Enumerable.Range(0, entry.childCount).Select(entry.GetChild).Single(t => t.gameObject.name == name).gameObject;
+		}
+
 		[Fact]
-		public void DeviceUiListsConnectedDevicesWithTheirToggles()
+		public void DeviceUiGivesEachConnectedDeviceItsOwnEntryWithItsToggle()
 		{
 			var connector = Place<BLEAutoConnector>(("deviceTypes", new BLEDeviceType[0]));
 			var ui = PlaceUi();
 			Assert.True(automatic.isOn);
-			var reader = Put("40:00:00:01", BLEDeviceType.RalvonexReader);
+			Put("40:00:00:01", BLEDeviceType.RalvonexReader);
+			var pen = Put("40:00:00:07", BLEDeviceType.RalvonexPen);
 			Engine.RunFrame();
 			Assert.Equal(0, list.transform.childCount);
 
-			BLEDevice device = Device("40:00:00:01");
+			BLEDevice device = Device("40:00:00:07");
+			Device("40:00:00:01").Connect();
 			device.Connect();
 			Support.Frames(2);
-			var entry = list.transform.GetChild(0).gameObject.GetComponent<BLEDeviceEntry>();
-			Assert.Equal("40:00:00:01", entry.DeviceAddressText);
-			Assert.Equal("Ralvonex Magic Reader", typeText.text);
-			Assert.True(connectedIcon.gameObject.activeSelf);
+			Assert.Equal(2, list.transform.childCount);
+			var entry = list.transform.GetChild(1).gameObject.GetComponent<BLEDeviceEntry>();
+			Assert.Equal("40:00:00:01", list.transform.GetChild(0).gameObject.GetComponent<BLEDeviceEntry>().DeviceAddressText);
+			Assert.Equal("40:00:00:07", entry.DeviceAddressText);
+			Assert.Equal("Ralvonex Magic Reader", Part(0, "type").GetComponent<Text>().text);
+			Assert.Equal("Ralvonex Magic Pen", Part(1, "type").GetComponent<Text>().text);
+			Assert.True(Part(1, "connected").activeSelf);
 
-			reader.Battery = 20;
+			pen.Battery = 10;
 			Support.Frames(2);
 			Assert.Equal(1, notes.transform.childCount);
+			Assert.True(Part(1, "low").activeSelf);
+			Assert.False(Part(0, "low").activeSelf);
 
 			entry.EnableDeviceToggle(false);
 			Support.Frames(2);
 			Assert.False(device.IsConnected);
-			Assert.False(new AutoConnectList().HasDevice("40:00:00:01"));
-			Assert.True(disconnectedIcon.gameObject.activeSelf);
+			Assert.False(new AutoConnectList().HasDevice("40:00:00:07"));
+			Assert.True(Part(1, "disconnected").activeSelf);
 			Assert.Equal(0, notes.transform.childCount);
 
 			entry.EnableDeviceToggle(true);
 			Support.Frames(2);
 			Assert.True(device.IsConnected);
-			Assert.True(new AutoConnectList().HasDevice("40:00:00:01"));
-			new AutoConnectList().RemoveDevice("40:00:00:01");
+			Assert.True(new AutoConnectList().HasDevice("40:00:00:07"));
+			new AutoConnectList().RemoveDevice("40:00:00:07");
 
 			ui.StartScan();
 			Engine.RunFrame();
