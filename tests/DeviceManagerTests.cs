@@ -81,11 +81,16 @@ namespace RenroFen.Tests
 			Assert.True(new AutoConnectList().HasDevice("40:00:00:07"));
 			new AutoConnectList().RemoveDevice("40:00:00:07");
 
+			// The reader, connected but not on the auto-connect list, also shows up under another
+			// id: the scan updates its entry and leaves it connected.
+			BLEDevice reader = Device("40:00:00:01");
+			Put("40:00:00:01", BLEDeviceType.RalvonexReader);
 			ui.StartScan();
 			Engine.RunFrame();
 			Assert.True(spinner.activeSelf && !scanButton.activeSelf);
 			Support.Frames(40);
 			Assert.True(!spinner.activeSelf && scanButton.activeSelf);
+			Assert.True(reader.IsConnected);
 
 			ui.SetAutomaticManagement(false);
 			Assert.False(connector.enabled);
@@ -95,16 +100,38 @@ namespace RenroFen.Tests
 		}
 
 		[Fact]
-		public void LoaderShowsAndHidesThePresentUiElseOnlyWarns()
+		public void LoaderLoadsTheSceneAgainOnceItsUiIsGoneElseOnlyWarns()
 		{
 			string log = Support.Log(DeviceManagerLoader.OpenDeviceManager);
 			Assert.Contains("No device manager scene", log);
 
-			PlaceUi();
-			DeviceManagerLoader.OpenDeviceManager();
-			Assert.True(root.activeSelf);
-			DeviceManagerLoader.CloseDeviceManager();
-			Assert.False(root.activeSelf);
+			BLEDeviceUI ui = null;
+			Engine.scenes["RenroFen.DeviceUI"] = () => ui = PlaceUi();
+			try
+			{
+				DeviceManagerLoader.OpenDeviceManager();
+				Engine.RunFrame();
+				Assert.True(root.activeSelf);
+				DeviceManagerLoader.CloseDeviceManager();
+				Assert.False(root.activeSelf);
+
+				// With its UI destroyed the scene loads again, and the old UI takes no more devices.
+				GameObject oldList = list;
+				Object.Destroy(ui.gameObject);
+				DeviceManagerLoader.OpenDeviceManager();
+				Engine.RunFrame();
+				Assert.True(root.activeSelf);
+				Put("40:00:00:09", BLEDeviceType.RalvonexReader);
+				Engine.RunFrame();
+				Device("40:00:00:09").Connect();
+				Support.Frames(2);
+				Assert.Equal(1, list.transform.childCount);
+				Assert.Equal(0, oldList.transform.childCount);
+			}
+			finally
+			{
+				Engine.scenes.Remove("RenroFen.DeviceUI");
+			}
 		}
 
 		[Fact]

@@ -191,6 +191,16 @@ namespace RenroFen.Components
             autoConnectList.Update(Time.deltaTime);
         }
 
+        void OnDestroy()
+        {
+            // BLE's events and the connector outlive this component.
+            deviceManager.Release();
+            if (bleAutoConnector != null)
+            {
+                bleAutoConnector.onConnectAttempt -= BLEAutoConnector_onConnectAttempt;
+            }
+        }
+
         public void StartScan()
         {
             deviceManager.StartScanning();
@@ -215,8 +225,9 @@ namespace RenroFen.Components
                 entryComponent.DeviceAddressText = device.Address;
 
                 bool enabled = autoConnectList.HasDevice(device.Address);
-                // This runs the delegate set by the previous call, if any; a newly added entry has
-                // none yet.
+                // The previous delegate is dropped first, so showing the list's state neither
+                // connects nor disconnects the device.
+                entryComponent.onEnableToggle = null;
                 entryComponent.EnableDeviceToggle(enabled);
                 entryComponent.SetDeviceType(device.DeviceType);
                 entryComponent.SetDeviceState(device.IsConnected, deviceManager.BatteryIsLow(device));

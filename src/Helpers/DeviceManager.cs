@@ -7,7 +7,7 @@ namespace RenroFen.Helpers
 {
 	/// <summary>
 	/// Tracks devices by address, runs timed polling scans, and shows or hides low-battery
-	/// warnings. Subscribes to the static BLE events in its constructor.
+	/// warnings. Subscribes to the static BLE events in its constructor, and unsubscribes in Release.
 	/// </summary>
 	internal class DeviceManager
 	{
@@ -70,6 +70,15 @@ namespace RenroFen.Helpers
             BLE.DeviceDisconnected += BLE_DeviceDisconnected;
             BLE.DeviceFailedToConnect += BLE_DeviceFailedToConnect;
 		}
+
+        public void Release()
+        {
+            BLE.DeviceDetected -= BLE_DeviceDetected;
+            BLE.DeviceRemoved -= BLE_DeviceRemoved;
+            BLE.DeviceConnected -= BLE_DeviceConnected;
+            BLE.DeviceDisconnected -= BLE_DeviceDisconnected;
+            BLE.DeviceFailedToConnect -= BLE_DeviceFailedToConnect;
+        }
 
         /// <summary>
         /// Each handler catches and logs, so an exception from a listener stays inside the handler.
@@ -358,7 +367,7 @@ namespace RenroFen.Helpers
             if (deviceUI == null)
             {
                 // if our load level operation is currently running, ignore this call
-                if (loadLevelOperation != null)
+                if (loadLevelOperation != null && !loadLevelOperation.isDone)
                 {
                     Debug.Log("DeviceManager scene is being loaded.");
                     return;
