@@ -55,6 +55,11 @@ namespace RenroFen {
 		private int keyboardInputCount;
 		
 		/// <summary>
+		/// Set while the current line has run past the buffer, until its Enter.
+		/// </summary>
+		private bool hasOverflow;
+		
+		/// <summary>
 		/// Last sequence number and bytes broadcast through HID. They are static so that
 		/// BLEDevice.OnReceivedData can drop the same card when it also arrives over BLE.
 		/// </summary>
@@ -355,11 +360,11 @@ namespace RenroFen {
 		}
 		
 		private void AnalyzeInput(byte[] data) {
-			// Byte 0 is the declared payload length. Only the case where fewer bytes follow than
-			// declared is rejected; extra bytes are allowed.
+			// Byte 0 is the declared payload length. Fewer bytes than declared, or than the
+			// header and the NFC bytes that byte 3 declares, are rejected; extra bytes are allowed.
 			int length = (int)data[0];
 			int totalLength = data.Length - 1; //the index starts from 0, so remove the offset 1.
-			if (totalLength < length) {
+			if (totalLength < length || totalLength < 3 || totalLength < 3 + data[3]) {
 				Debug.Log(string.Format("Data length mismatch: {0} != {1}", totalLength, length));
 				return;
 			}
@@ -440,21 +445,22 @@ namespace RenroFen {
 		private void UpdateHID() {
 			string input = Input.inputString;
 			bool hasHitEnter = false;
-			bool hasOverflow = false;
 			for (int i = 0; i < input.Length; i++) {
 				if (input[i] == '\r' || input[i] == '\n') {
 					hasHitEnter = true;
 					break;
 				}
-				// Overflow stops reading for this frame and the buffer is reset below.
+				// Past the buffer the rest of the line is skipped, and the buffer is reset below at
+				// the line's Enter.
 				if (keyboardInputCount >= keyboardInputBuffer.Length) {
 					hasOverflow = true;
-					break;
+					continue;
 				}
 				keyboardInputBuffer[keyboardInputCount++] = input[i];
 			}
-			if (hasOverflow) {
+			if (hasOverflow && hasHitEnter) {
 				//We don't know what got sent in, so we'll skip this.
+				hasOverflow = false;
 				keyboardInputCount = 0;
 			}
 			// Keystrokes accumulate over frames until Enter arrives. Anything typed after Enter in

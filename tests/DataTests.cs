@@ -41,6 +41,11 @@ namespace RenroFen.Tests
 			Type("08 FF 01 04 A1 B2 C3 D4 0B\n");
 			BLE.HIDInput = true;
 			Assert.Equal(2, nfc.Count);
+
+			// A packet shorter than the NFC bytes it declares is dropped, and the next line reads
+			// as it should.
+			Type("02 FF 01 04 A1 B2\n", "08 FF 01 04 E1 E2 E3 E4 0C\n");
+			Assert.Equal(new object[] { 0xE4E3E2E1u, "A7U3VB" }, nfc[2].values);
 		}
 
 		[Fact]
@@ -66,6 +71,14 @@ namespace RenroFen.Tests
 				(2, new object[] { 2f, 4f }),
 				(1000, new object[] { 0x030201u }),
 			}, ble);
+		}
+
+		[Fact]
+		public void Base32DecodesCodesOfAnyLength()
+		{
+			Assert.Empty(NfcRecordDecoder.Base32.GetBytesFromBase32(""));
+			Assert.Empty(NfcRecordDecoder.Base32.GetBytesFromBase32("Q"));
+			Assert.Equal(new byte[] { 0xA1, 0xB2, 0xC3 }, NfcRecordDecoder.Base32.GetBytesFromBase32("AHR3RC"));
 		}
 
 		[Fact]

@@ -73,8 +73,12 @@ namespace RenroFen.NFC
 			public static byte[] GetBytesFromBase32(string str)
 			{
 				// Output is floor(length * 5 / 8) bytes, with the first character in the lowest
-				// bits. For example, 6 characters carry 30 bits and give 3 bytes.
+				// bits. For example, 6 characters carry 30 bits and give 3 bytes; fewer than 2 give none.
 				byte[] output = new byte[(str.Length * 5) / 8];
+				if (output.Length == 0)
+				{
+					return output;
+				}
 				if (str.Length < 3)
 				{
 					output[0] = (byte)(BASE32_VALID_CHARS.IndexOf (str[0]) |

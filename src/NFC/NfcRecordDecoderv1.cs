@@ -24,8 +24,8 @@ namespace RenroFen.NFC
 			// truncate the coordinate data 
 			Buffer.BlockCopy (data, 0, tmpData, 0, length);
 
-			// BitConverter reads in the platform's byte order.
-			uint code = BitConverter.ToUInt32 (tmpData, 0);
+			// BitConverter reads in the platform's byte order, and needs all 4 bytes.
+			uint code = valid ? BitConverter.ToUInt32 (tmpData, 0) : 0;
 			// Four bytes give a 6-character code; see GetStringFromBase32.
 			string productCode = Base32.GetStringFromBase32 (tmpData);
 
