@@ -115,7 +115,7 @@ public class BLEDebugGraph : MonoBehaviour
 
     [SerializeField] private Rect NormalizedDestination = new Rect(0.1f, 0.8f, 0.8f, 0.15f);
     [SerializeField] private Color BorderColor = new Color(0, 0, 0, 1.0f);
-    [SerializeField] private Color SelectedBorderColor = new Color(0.376f, 0.56f, 36f, 1.0f);
+    [SerializeField] private Color SelectedBorderColor = new Color(0.376f, 0.56f, 0.36f, 1.0f);
     [SerializeField] private Color BackgroundColor = new Color(0.5f, 0.5f, 0.5f, 1.0f);
     [SerializeField] private Color DetectedColor = new Color(0, 0.5f, 1.0f, 1.0f);
     [SerializeField] private Color RemovedColor = new Color(0.156f, 0, 1.0f, 1.0f);
@@ -292,6 +292,20 @@ public class BLEDebugGraph : MonoBehaviour
         if(singleInstance == this)
         {
             singleInstance = null;
+        }
+
+        BLE.DeviceDetected -= BLE_DeviceDetected;
+        BLE.DeviceRemoved -= BLE_DeviceRemoved;
+        BLE.DeviceConnected -= BLE_DeviceConnected;
+        BLE.DeviceFailedToConnect -= BLE_DeviceFailedToConnect;
+        BLE.DeviceDisconnected -= BLE_DeviceDisconnected;
+        BLE.DeviceDataReceived -= BLE_DeviceDataReceived;
+
+        // Runtime textures are not freed with the component.
+        foreach (Texture2D texture in new Texture2D[] { BorderTexture, SelectedBorderTexture, BackgroundTexture, DetectedTexture, RemovedTexture, FailedConnectTexture,
+            ConnectedTexture, DisconnectedTexture, ConnectingTexture, DeviceDataTexture, EventTexture, TickTexture, TickTextureBold })
+        {
+            Destroy(texture);
         }
     }
 
@@ -701,14 +715,15 @@ public class BLEDebugGraph : MonoBehaviour
         
         endIndex = eventIndex;
         // A Detected span closes only on Removed. A Connected span closes on Disconnected,
-        // FailedConnecting or Removed. Events in between become child spans.
+        // FailedConnecting or Removed, and leaves a Removed to the Detected span around it, which
+        // ends there too. Events in between become child spans.
         for(int i = eventIndex + 1; i < events.Count; ++i)
         {
             if(thisEvent.Type == BLEEventType.Connected)
             {
                 if(events[i].Type == BLEEventType.Disconnected || events[i].Type == BLEEventType.FailedConnecting || events[i].Type == BLEEventType.Removed)
                 {
-                    endIndex = i;
+                    endIndex = events[i].Type == BLEEventType.Removed ? i - 1 : i;
                     node.ToTime = events[i].Timestamp;
                     return node;
                 }
@@ -770,15 +785,14 @@ public class BLEDebugGraph : MonoBehaviour
         GUI.Label(rightSideLabelRect, "T");
 
         float totalSeconds = timeTo - timeFrom;
-        // The first field is minutes modulo 60. The last field is milliseconds but is formatted
-        // with only two minimum digits.
-        string totalSecondsString = string.Format("T -{0:00}:{1:00}:{2:00}", (int)totalSeconds / 60 % 60, (int)totalSeconds % 60, (int)(totalSeconds * 1000.0f) % 1000);
+        // The first field is minutes modulo 60. The last field is milliseconds, in three digits.
+        string totalSecondsString = string.Format("T -{0:00}:{1:00}:{2:000}", (int)totalSeconds / 60 % 60, (int)totalSeconds % 60, (int)(totalSeconds * 1000.0f) % 1000);
 
         GUI.Label(leftSideLabelRect, totalSecondsString);
         
         Rect leftMidLabelRect = new Rect(destination.xMax - (destination.width * 0.5f) - 50.0f, yPosn, 100, YSPACE);
         // Unlike the left label, the minutes here are not wrapped modulo 60.
-        string xCurrentSeconds = string.Format("T = {0:00}:{1:00}:{2:00}", (int)currentTime / 60, (int)currentTime % 60, (int)(currentTime * 1000.0f) % 1000);
+        string xCurrentSeconds = string.Format("T = {0:00}:{1:00}:{2:000}", (int)currentTime / 60, (int)currentTime % 60, (int)(currentTime * 1000.0f) % 1000);
 
         GUI.Label(leftMidLabelRect, xCurrentSeconds);
     }

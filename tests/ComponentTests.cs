@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using RenroFen.Components;
 using UnityEngine;
 using Xunit;
@@ -98,7 +100,8 @@ namespace RenroFen.Tests
 	{
 		static bool Drawn(string label) => GUI.labels.Any(l => l.text == label);
 
-		static readonly Color Selected = new Color(0.376f, 0.56f, 36f, 1f), Border = new Color(0, 0, 0, 1f);
+		static readonly Color Selected = new Color(0.376f, 0.56f, 0.36f, 1f), Border = new Color(0, 0, 0, 1f);
+		static readonly Color Background = new Color(0.5f, 0.5f, 0.5f, 1f), Detected = new Color(0, 0.5f, 1f, 1f);
 
 		static Rect Rail(Color border) => Graphics.drawn.Single(d => d.color.Equals(border)).rect;
 
@@ -115,10 +118,20 @@ namespace RenroFen.Tests
 			Engine.RunFrame();
 		}
 
+		/// <summary>
+		/// Shows the graph and gives a weak reference to it, kept apart so no local holds it.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static WeakReference Show()
+		{
+			BLEDebugGraph.Show();
+			return new WeakReference(UnityEngine.Object.FindObjectOfType<BLEDebugGraph>());
+		}
+
 		[Fact]
 		public void ShowHideAndToggle()
 		{
-			BLEDebugGraph.Show();
+			WeakReference graph = Show();
 			Engine.RunFrame();
 			Assert.True(Drawn("Detected"));
 			BLEDebugGraph.Hide();
@@ -130,6 +143,12 @@ namespace RenroFen.Tests
 			BLEDebugGraph.Toggle();
 			Engine.RunFrame();
 			Assert.Empty(GUI.labels);
+
+			// Destroyed, it is held by nothing, BLE's events included.
+			BLEDebugGraph.Hide(true);
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.False(graph.IsAlive);
 		}
 
 		[Fact]
@@ -155,13 +174,38 @@ namespace RenroFen.Tests
 		}
 
 		[Fact]
+		public void ARemovedDeviceSpanEndsAtItsRemovalThoughItWasConnected()
+		{
+			// A game's handler that throws keeps the graph, which listens after it, from hearing
+			// the disconnect, so Removed directly follows Connected.
+			BLEDeviceCallback failing = d => throw new InvalidOperationException();
+			BLE.DeviceDisconnected += failing;
+			try
+			{
+				BLEDebugGraph.Show();
+				var reader = Put("30:00:00:03", BLEDeviceType.RalvonexReader);
+				Engine.RunFrame();
+				Device("30:00:00:03").Connect();
+				Engine.RunFrame();
+				Support.Log(reader.LeaveRange);
+				Support.Frames(4);
+			}
+			finally
+			{
+				BLE.DeviceDisconnected -= failing;
+			}
+			float railEnd = Rail(Background).xMax;
+			Assert.All(Graphics.drawn.Where(d => d.color.Equals(Detected)), d => Assert.True(d.rect.xMax < railEnd - 10));
+		}
+
+		[Fact]
 		public void ZoomStaysWithinOneToSixHundredSeconds()
 		{
 			BLEDebugGraph.Show();
 			Pinch(1000f, 10f);
-			Assert.True(Drawn("T -10:00:00"));
+			Assert.True(Drawn("T -10:00:000"));
 			Pinch(10f, 1000f);
-			Assert.True(Drawn("T -00:01:00"));
+			Assert.True(Drawn("T -00:01:000"));
 		}
 
 		public override void Dispose()
