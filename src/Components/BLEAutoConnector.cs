@@ -207,6 +207,13 @@ namespace RenroFen.Components
 
             lock (discoveredDevices)
             {
+                // OnEnable subscribes each device again, so its handlers are dropped with it.
+                foreach (Device d in discoveredDevices)
+                {
+                    d.InternalDevice.Connected -= device_Connected;
+                    d.InternalDevice.Disconnected -= device_Disconnected;
+                    d.InternalDevice.FailedToConnect -= device_FailedToConnect;
+                }
                 discoveredDevices.Clear();
             }
         }
