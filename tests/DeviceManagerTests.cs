@@ -114,6 +114,8 @@ namespace RenroFen.Tests
 				Assert.True(root.activeSelf);
 				DeviceManagerLoader.CloseDeviceManager();
 				Assert.False(root.activeSelf);
+				DeviceManagerLoader.OpenDeviceManager();
+				Assert.True(root.activeSelf);
 
 				// With its UI destroyed the scene loads again, and the old UI takes no more devices.
 				GameObject oldList = list;
