@@ -63,24 +63,24 @@ namespace RenroFen.NFC
 					((ulong)data[7] << 24) | ((ulong)data[6] << 16) | ((ulong)data[5] << 8) | data[4];
 
 				// since we're using version V1 encoding for now, we can compute the checksum either way
-				bool valid2 = false;
+				bool checkByteMatches = false;
 				// The check byte combines the two toy type bytes and slices of the toy code with
 				// fixed constants, then passes both through ValidatorTable. The encoding version
 				// takes no part.
-				byte test1 = (byte)(toyType & 0xFF);
-				byte test2 = (byte)((toyType >> 8) & 0xFF);
-				byte test3 = (byte)((test1 ^ test2 ^ 0x6D) & 0xFF);
-				byte test4 = (byte)(~((((byte)toyCode) ^ ((byte)(toyCode >> 5)) ^ ((byte)(toyCode >> 12)) ^ ((byte)(toyCode >> 20)) ^
+				byte toyTypeLow = (byte)(toyType & 0xFF);
+				byte toyTypeHigh = (byte)((toyType >> 8) & 0xFF);
+				byte toyTypeHash = (byte)((toyTypeLow ^ toyTypeHigh ^ 0x6D) & 0xFF);
+				byte toyCodeHash = (byte)(~((((byte)toyCode) ^ ((byte)(toyCode >> 5)) ^ ((byte)(toyCode >> 12)) ^ ((byte)(toyCode >> 20)) ^
 									0x92 ^ ((byte)(toyCode >> 27)) ^ ((byte)(toyCode >> 32)) ^ ((byte)(toyCode >> 40)) ^ ((byte)(toyCode >> 48))) & 0xFF) & 0xFF);
-				byte test5 = ValidatorTable[test4];
+				byte toyCodeLookup = ValidatorTable[toyCodeHash];
 				// ValidatorTable has 256 entries, so every byte-valued index is in range.
-				byte test6 = ValidatorTable[test5 ^ test3 ^ 0x6D];
+				byte checkByte = ValidatorTable[toyCodeLookup ^ toyTypeHash ^ 0x6D];
 
-				valid2 = data[11] == test6;
+				checkByteMatches = data[11] == checkByte;
 
 				// A record is returned even when the check fails, with Valid false. It keeps a
 				// reference to the caller's array.
-				result = new DecodedV2 (encoding, toyType, toyCode, valid2, data);
+				result = new DecodedV2 (encoding, toyType, toyCode, checkByteMatches, data);
 			}
 
 			return result;
