@@ -149,14 +149,14 @@ namespace RenroFen
 
 			if (data.Length != 6)
 			{
-				return (float)result;
+				return result;
 			}
 
 			result |= ((uint)(data[0])) << 16;
 			result |= ((uint)(data[1])) << 8;
 			result |= ((uint)(data[2]));
 
-			return (float)result / 128f;
+			return result / 128f;
 		}
 
 		/// <summary>
@@ -168,14 +168,14 @@ namespace RenroFen
 
 			if (data.Length != 6)
 			{
-				return (float)result;
+				return result;
 			}
 
 			result |= ((uint)(data[3])) << 16;
 			result |= ((uint)(data[4])) << 8;
 			result |= ((uint)(data[5]));
 
-			return (float)result / 128f;
+			return result / 128f;
 		}
 
 		/// <summary>

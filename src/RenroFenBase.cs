@@ -336,7 +336,7 @@ namespace RenroFen {
 		}
 		
 		private static int GetHexValue(char hex) {
-			int val = (int)hex;
+			int val = hex;
 			// Assumes the character is already a valid hex digit. Examples: '7' (55) gives 7, 'B'
 			// (66) gives 11, 'b' (98) gives 11.
 			return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
@@ -348,13 +348,12 @@ namespace RenroFen {
 			// array.
 			int length = hexInput.Length / 2;
 			if (length > 0) {
-				byte[] retVal = new byte[length];
+				value = new byte[length];
 				for (int i = 0; i < length; ++i) {
 					// Each pair of characters becomes one byte, high digit first. For example,
 					// "3f" becomes 0x3F, which is 63.
-					retVal[i] = (byte)((GetHexValue((char)hexInput[i << 1]) << 4) + (GetHexValue((char)hexInput[(i << 1) + 1])));
+					value[i] = (byte)((GetHexValue(hexInput[i << 1]) << 4) + (GetHexValue(hexInput[(i << 1) + 1])));
 				}
-				value = retVal;
 			}
 			return value;
 		}
@@ -362,7 +361,7 @@ namespace RenroFen {
 		private void AnalyzeInput(byte[] data) {
 			// Byte 0 is the declared payload length. Fewer bytes than declared, or than the
 			// header and the NFC bytes that byte 3 declares, are rejected; extra bytes are allowed.
-			int length = (int)data[0];
+			int length = data[0];
 			int totalLength = data.Length - 1; //the index starts from 0, so remove the offset 1.
 			if (totalLength < length || totalLength < 3 || totalLength < 3 + data[3]) {
 				Debug.Log(string.Format("Data length mismatch: {0} != {1}", totalLength, length));
@@ -374,11 +373,11 @@ namespace RenroFen {
 				return;
 			}
 			
-			int version = (int)data[2];
+			int version = data[2];
 			
 			//0xFF identifier + 4 bytes of nfc data + padding = 14
 			
-			int nfcLength = (int)data[3];
+			int nfcLength = data[3];
 			
 			if (version == 1 && nfcLength != 4) {
 				Debug.Log(string.Format("Nfc data version 1, invalid length: {0}", nfcLength));
@@ -401,7 +400,7 @@ namespace RenroFen {
 			// The sequence byte directly follows the NFC bytes. When it is absent the sequence
 			// defaults to 0.
 			if (totalLength > 3+nfcLength) {
-				sequenceNumber = (int)data[nfcLength+4];
+				sequenceNumber = data[nfcLength+4];
 			}
 			
 			byte[] nfcData = new byte[nfcLength];
@@ -473,7 +472,7 @@ namespace RenroFen {
 			
 			StringBuilder sbValidChars  = new StringBuilder();
 			for (int i = 0; i < rawFullInput.Length; i++) {
-				int asciiValue = (int)rawFullInput[i];
+				int asciiValue = rawFullInput[i];
 				// Only hex digits are kept, so separators and other keys typed by the reader are
 				// ignored.
 				if ((asciiValue >= 48 && asciiValue <= 57) || (asciiValue >= 65 && asciiValue <= 70) || (asciiValue >= 97 && asciiValue <= 102)) {

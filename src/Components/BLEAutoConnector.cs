@@ -421,7 +421,7 @@ namespace RenroFen.Components
             {
                 for (int n = 0; n < discoveredDevices.Count; n++)
                 {
-                    if ((discoveredDevices[n].InternalDevice == device))
+                    if (discoveredDevices[n].InternalDevice == device)
                     {
                         return discoveredDevices[n];
                     }

@@ -288,8 +288,7 @@ namespace RenroFen.Components
                 automaticToggle.isOn = false;
             }
 
-            string isAutoManage = automatic.ToString();
-            PersistentStorage.StoreValue(AUTO_MANAGE_KEY, isAutoManage);
+            PersistentStorage.StoreValue(AUTO_MANAGE_KEY, automatic.ToString());
         }
 
         public void Show()

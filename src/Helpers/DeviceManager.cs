@@ -209,12 +209,11 @@ namespace RenroFen.Helpers
             // check battery levels of all known devices
             foreach (BLEDevice device in knownDevices.Values)
             {
-                int battery = device.Battery;
                 if (device.IsConnected && BatteryIsLow(device))
                 {
                     DisplayBatteryWarning(device);
                 }
-                else if (!device.IsConnected || battery > highBatteryThreshold)
+                else if (!device.IsConnected || device.Battery > highBatteryThreshold)
                 {
                     // we only reset our warning here if we're disconnected OR we're above
                     // the higher threshold. This allows us to avoid spinning back and forth
@@ -360,7 +359,7 @@ namespace RenroFen.Helpers
 
             if (deviceUI == null)
             {
-                deviceUI = (RenroFen.Components.BLEDeviceUI)GameObject.FindObjectOfType<RenroFen.Components.BLEDeviceUI>();
+                deviceUI = GameObject.FindObjectOfType<RenroFen.Components.BLEDeviceUI>();
             }
 
             // if we don't have the device manager loaded, load it
@@ -424,7 +423,7 @@ namespace RenroFen.Helpers
         {
             if (deviceUI == null)
             {
-                deviceUI = (RenroFen.Components.BLEDeviceUI)GameObject.FindObjectOfType<RenroFen.Components.BLEDeviceUI>();
+                deviceUI = GameObject.FindObjectOfType<RenroFen.Components.BLEDeviceUI>();
             }
 
             if(deviceUI != null)
