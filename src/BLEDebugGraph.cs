@@ -792,9 +792,9 @@ public class BLEDebugGraph : MonoBehaviour
         
         Rect leftMidLabelRect = new Rect(destination.xMax - (destination.width * 0.5f) - 50.0f, yPosn, 100, YSPACE);
         // Unlike the left label, the minutes here are not wrapped modulo 60.
-        string xCurrentSeconds = string.Format("T = {0:00}:{1:00}:{2:000}", (int)currentTime / 60, (int)currentTime % 60, (int)(currentTime * 1000.0f) % 1000);
+        string currentSecondsString = string.Format("T = {0:00}:{1:00}:{2:000}", (int)currentTime / 60, (int)currentTime % 60, (int)(currentTime * 1000.0f) % 1000);
 
-        GUI.Label(leftMidLabelRect, xCurrentSeconds);
+        GUI.Label(leftMidLabelRect, currentSecondsString);
     }
 
     private void RenderDeviceInformation(Rect destination)

@@ -486,23 +486,23 @@ namespace RenroFen {
 				Debug.Log(string.Format("Data too short: {0}", fullData == null ? 0 : fullData.Length));
 				return;
 			}
-			int startIndex = 1;
+			int markerIndex = 1;
 			// The search starts at index 1 so that at least one byte, the length, comes before the
 			// 0xFF marker.
-			while (startIndex < fullData.Length && fullData[startIndex] != 0xff) {
-				startIndex++;
+			while (markerIndex < fullData.Length && fullData[markerIndex] != 0xff) {
+				markerIndex++;
 			}
 			
 			//Packet format appears to follow:
 			// 0xXX 0xFF [Data]
-			if (startIndex > 0 && startIndex < fullData.Length) {
+			if (markerIndex > 0 && markerIndex < fullData.Length) {
 				// The packet starts one byte before 0xFF, with that byte being the length. For
 				// example, bytes 00 05 FF ... with 0xFF at index 2 give a packet that starts at
 				// index 1.
-				int targetLength = startIndex-1;
-				int dataLength = fullData.Length - targetLength;
+				int packetStart = markerIndex-1;
+				int dataLength = fullData.Length - packetStart;
 				byte[] data = new byte[dataLength];
-				Buffer.BlockCopy(fullData, targetLength, data, 0, dataLength);
+				Buffer.BlockCopy(fullData, packetStart, data, 0, dataLength);
 				AnalyzeInput(data);
 			}
 			// The buffer is reset after every completed line, whether or not a packet was found.

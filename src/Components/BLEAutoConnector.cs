@@ -113,7 +113,7 @@ namespace RenroFen.Components
 
         private bool isPaused;
 
-        private float lastEvaulateTime;
+        private float lastEvaluateTime;
 
         private bool isBLESupported;
 
@@ -232,7 +232,7 @@ namespace RenroFen.Components
 
             // Unscaled time keeps evaluation running when timeScale is 0; with a frequency of 1 it
             // runs at most once per second.
-            if (Time.unscaledTime - lastEvaulateTime >= evaluateTimeFrequency)
+            if (Time.unscaledTime - lastEvaluateTime >= evaluateTimeFrequency)
             {
                 EvaluateDevices();
             }
@@ -322,7 +322,7 @@ namespace RenroFen.Components
                 return;
             }
 
-            lastEvaulateTime = Time.unscaledTime;
+            lastEvaluateTime = Time.unscaledTime;
 
             int currentConnectionCount = 0;
             // Devices that are still connecting count against maxConnectionCount, so slow connects
