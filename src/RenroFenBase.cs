@@ -16,7 +16,7 @@ namespace RenroFen {
 		/// This is the lock for deviceList and deviceMap. AnalyzeInput reads deviceList without
 		/// taking it.
 		/// </summary>
-		private object syncObject = new UnityEngine.Object();
+		private object syncObject = new object();
 		#endregion
 		#region msc
 		private bool isRequestingEnableBluetooth;
